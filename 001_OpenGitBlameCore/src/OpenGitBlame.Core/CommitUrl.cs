@@ -41,7 +41,8 @@ public static class CommitUrl
     {
         string host, path;
 
-        if (Uri.TryCreate(remoteUrl, UriKind.Absolute, out Uri uri))
+        // "github.com:owner/repo" parses as a URI with the scheme "github.com" and no host.
+        if (Uri.TryCreate(remoteUrl, UriKind.Absolute, out Uri uri) && (uri.IsFile || uri.Host.Length > 0))
         {
             if (uri.IsFile)
             {
