@@ -42,8 +42,15 @@ namespace OpenGitBlame.Git
                 if (input != null)
                 {
                     var bytes = Utf8.GetBytes(input);
-                    await process.StandardInput.BaseStream.WriteAsync(bytes, 0, bytes.Length);
-                    process.StandardInput.Close();
+                    try
+                    {
+                        await process.StandardInput.BaseStream.WriteAsync(bytes, 0, bytes.Length);
+                        process.StandardInput.Close();
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        // Git stopped before reading it all, as it does when it can't blame the file.
+                    }
                 }
 
                 var result = await output;
