@@ -39,7 +39,7 @@ public sealed class BlameProviderTests : IDisposable
     }
 
     [Fact]
-    public void GetBlameAsync_CachesPerBufferVersionUntilInvalidated()
+    public async Task GetBlameAsync_CachesPerBufferVersionUntilInvalidated()
     {
         var path = Commit("f.txt", "one\n");
         var snapshot = Snapshot("one\n", 1);
@@ -52,7 +52,11 @@ public sealed class BlameProviderTests : IDisposable
         Assert.NotSame(first, second);
 
         snapshot.Version.VersionNumber.Returns(2);
-        Assert.NotSame(second, _provider.GetBlameAsync(path, snapshot));
+        var third = _provider.GetBlameAsync(path, snapshot);
+        Assert.NotSame(second, third);
+
+        // Let git finish before the repository is deleted.
+        await Task.WhenAll(first, second, third);
     }
 
     [Fact]
