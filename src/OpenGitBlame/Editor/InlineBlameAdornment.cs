@@ -111,8 +111,8 @@ namespace OpenGitBlame.Editor
                 return;
             }
 
-            var lastLine = _view.Caret.Position.BufferPosition.GetContainingLine();
-            var lastViewLine = _view.GetTextViewLineContainingBufferPosition(lastLine.End);
+            var caretLine = _view.Caret.Position.BufferPosition.GetContainingLine();
+            var lastViewLine = _view.GetTextViewLineContainingBufferPosition(caretLine.End);
             if (lastViewLine == null || lastViewLine.VisibilityState == VisibilityState.Unattached)
             {
                 return;
@@ -142,7 +142,7 @@ namespace OpenGitBlame.Editor
         {
             if (!info.IsCommitted)
             {
-                return "You, uncommitted changes";
+                return BlameFormatter.UncommittedText;
             }
 
             var ago = BlameFormatter.TimeAgo(info.AuthorTime, DateTimeOffset.Now);

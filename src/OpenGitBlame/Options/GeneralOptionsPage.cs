@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Microsoft.VisualStudio.Shell;
+using OpenGitBlame.Core;
 
 namespace OpenGitBlame.Options
 {
@@ -11,7 +12,7 @@ namespace OpenGitBlame.Options
     {
         public const string CategoryName = "Inline Git Blame";
         public const string PageName = "General";
-        public const string DefaultFormat = "{author}, {ago} • {summary}";
+        public const string DefaultFormat = BlameFormatter.DefaultFormat;
 
         [Category("General")]
         [DisplayName("Enabled")]
