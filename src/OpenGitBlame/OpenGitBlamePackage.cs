@@ -6,8 +6,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.ComponentModelHost;
+using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Text;
 using OpenGitBlame.Commands;
+using OpenGitBlame.Git;
 using OpenGitBlame.Options;
 using Task = System.Threading.Tasks.Task;
 
@@ -52,9 +55,9 @@ namespace OpenGitBlame
                 this,
                 _optionsPage,
                 _settings,
-                componentModel.GetService<Git.BlameProvider>(),
-                componentModel.GetService<Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService>(),
-                componentModel.GetService<Microsoft.VisualStudio.Text.ITextDocumentFactoryService>());
+                componentModel.GetService<BlameProvider>(),
+                componentModel.GetService<IVsEditorAdaptersFactoryService>(),
+                componentModel.GetService<ITextDocumentFactoryService>());
 
             if (commandService != null)
             {

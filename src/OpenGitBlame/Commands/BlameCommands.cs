@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.Threading.Tasks;
@@ -7,6 +8,8 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.TextManager.Interop;
 using OpenGitBlame.Core;
 using OpenGitBlame.Git;
@@ -31,14 +34,14 @@ namespace OpenGitBlame.Commands
         private readonly BlameSettings _settings;
         private readonly BlameProvider _provider;
         private readonly IVsEditorAdaptersFactoryService _editorAdapters;
-        private readonly Microsoft.VisualStudio.Text.ITextDocumentFactoryService _documentFactory;
+        private readonly ITextDocumentFactoryService _documentFactory;
 
         public BlameCommands(AsyncPackage package,
                              GeneralOptionsPage optionsPage,
                              BlameSettings settings,
                              BlameProvider provider,
                              IVsEditorAdaptersFactoryService editorAdapters,
-                             Microsoft.VisualStudio.Text.ITextDocumentFactoryService documentFactory)
+                             ITextDocumentFactoryService documentFactory)
         {
             _package = package;
             _optionsPage = optionsPage;
@@ -50,11 +53,11 @@ namespace OpenGitBlame.Commands
 
         public void Register(IMenuCommandService commandService)
         {
-            var enabled = new OleMenuCommand(delegate (object _, EventArgs _2)
+            var enabled = new OleMenuCommand(delegate (object _, EventArgs _)
             {
                 ToggleEnabled();
             }, new CommandID(CommandSet, EnabledCommandId));
-            enabled.BeforeQueryStatus += delegate (object _, EventArgs _2)
+            enabled.BeforeQueryStatus += delegate (object _, EventArgs _)
             {
                 // The menu item shows a check mark while blame is enabled.
                 enabled.Checked = _settings.Enabled;
@@ -64,7 +67,7 @@ namespace OpenGitBlame.Commands
             AddCommitCommand(commandService, OpenCommitCommandId, OpenCommitAsync);
             AddCommitCommand(commandService, CopyHashCommandId, CopyHashAsync);
 
-            commandService.AddCommand(new MenuCommand(delegate (object _, EventArgs _2)
+            commandService.AddCommand(new MenuCommand(delegate (object _, EventArgs _)
             {
                 _package.ShowOptionPage(typeof(GeneralOptionsPage));
             }, new CommandID(CommandSet, OpenSettingsCommandId)));
@@ -72,11 +75,11 @@ namespace OpenGitBlame.Commands
 
         private void AddCommitCommand(IMenuCommandService commandService, int id, Func<Task> action)
         {
-            var command = new OleMenuCommand(delegate (object _, EventArgs _2)
+            var command = new OleMenuCommand(delegate (object _, EventArgs _)
             {
                 Run(action);
             }, new CommandID(CommandSet, id));
-            command.BeforeQueryStatus += delegate (object _, EventArgs _2)
+            command.BeforeQueryStatus += delegate (object _, EventArgs _)
             {
                 command.Enabled = _settings.Enabled;
             };
@@ -139,20 +142,20 @@ namespace OpenGitBlame.Commands
                 return null;
             }
 
-            Microsoft.VisualStudio.Text.Editor.IWpfTextView wpfView = _editorAdapters.GetWpfTextView(view);
-            if (wpfView == null || !_documentFactory.TryGetTextDocument(wpfView.TextDataModel.DocumentBuffer, out Microsoft.VisualStudio.Text.ITextDocument document))
+            IWpfTextView wpfView = _editorAdapters.GetWpfTextView(view);
+            if (wpfView == null || !_documentFactory.TryGetTextDocument(wpfView.TextDataModel.DocumentBuffer, out ITextDocument document))
             {
                 return null;
             }
 
-            Microsoft.VisualStudio.Text.SnapshotPoint? caretPoint =
-                wpfView.Caret.Position.Point.GetPoint(document.TextBuffer, Microsoft.VisualStudio.Text.PositionAffinity.Successor);
+            SnapshotPoint? caretPoint =
+                wpfView.Caret.Position.Point.GetPoint(document.TextBuffer, PositionAffinity.Successor);
             if (caretPoint == null)
             {
                 return null;
             }
 
-            System.Collections.Generic.IReadOnlyList<BlameInfo> blame = await _provider.GetBlameAsync(document.FilePath, caretPoint.Value.Snapshot);
+            IReadOnlyList<BlameInfo> blame = await _provider.GetBlameAsync(document.FilePath, caretPoint.Value.Snapshot);
 
             await _package.JoinableTaskFactory.SwitchToMainThreadAsync();
 

@@ -1,6 +1,7 @@
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.VisualStudio.Threading;
 using Microsoft.VisualStudio.Utilities;
 using OpenGitBlame.Git;
 using OpenGitBlame.Options;
@@ -27,7 +28,7 @@ namespace OpenGitBlame.Editor
         public BlameSettings Settings { get; set; }
 
         [Import]
-        public Microsoft.VisualStudio.Threading.JoinableTaskContext JoinableTaskContext { get; set; }
+        public JoinableTaskContext JoinableTaskContext { get; set; }
 
         public void TextViewCreated(IWpfTextView textView)
         {
